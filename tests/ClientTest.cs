@@ -15,10 +15,11 @@ namespace Tests
 	{
 		internal readonly ServiceStandIn service = new ServiceStandIn ();
 		internal readonly PlatformStandIn platform;
+		protected readonly string folder = Directory.CreateTempSubdirectory ("client-test").FullName;
 
 		protected ClientTest ()
 		{
-			platform = new PlatformStandIn (Directory.CreateTempSubdirectory ("client-test").FullName, service);
+			platform = new PlatformStandIn (folder, service);
 			Device.PlatformServices = platform;
 		}
 
