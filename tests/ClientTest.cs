@@ -41,7 +41,7 @@ namespace Tests
 
 		internal string Files (string suffix) => string.Join ("\n", platform.GetDirectoryListing ().Where (name => name.EndsWith (suffix)).Select (platform.ReadFile));
 
-		internal static bool Eventually (Func<bool> condition, int seconds = 5)
+		internal static bool Eventually (Func<bool> condition, int seconds = 3)
 		{
 			var end = DateTime.UtcNow.AddSeconds (seconds);
 			while (!condition () && DateTime.UtcNow < end) {

@@ -196,6 +196,7 @@ namespace Tests
 			core.ForceDataCommunication = false;
 			core.Track ("queued");
 			Assert.DoesNotContain ("queued", Sent (core, "track"));
+			Thread.Sleep (300);
 			platform.ChangeNetwork (FuzzyNetworkState.Online);
 			Assert.True (Eventually (() => Arrived ("track").Contains ("queued")));
 		}
@@ -232,6 +233,7 @@ namespace Tests
 			core.Track ("held");
 			core.ForceDataCommunication = true;
 			Assert.DoesNotContain ("held", Sent (core, "track"));
+			Thread.Sleep (300); // passes queued earlier run while the data is held
 			core.DisableDataCommunication = false;
 			Assert.True (Eventually (() => Arrived ("track").Contains ("held")));
 		}
