@@ -1,7 +1,7 @@
 /*
  * Holds one queued request for the service: the endpoint, API revision and payload text, with the
- * three fields serialized under camel-case names. Identity is the hash of the concatenated fields,
- * and it can build the request path from an API key.
+ * three fields serialized under camel-case names. Identity is the three fields together, and it
+ * can build the request path from an API key.
  */
 using System;
 using Xamarin.InsightsCore.Json;
@@ -34,9 +34,9 @@ namespace Xamarin.InsightsCore
 
 		public override bool Equals (object obj)
 		{
-			// Two blobs count as equal when their hash codes match, so equality follows the
-			// concatenated Endpoint, ApiRevision and DataString text.
-			return obj.GetHashCode () == GetHashCode ();
+			// Two blobs count as equal when their Endpoint, ApiRevision and DataString match.
+			var other = obj as ApiBlob;
+			return other != null && Endpoint == other.Endpoint && ApiRevision == other.ApiRevision && DataString == other.DataString;
 		}
 
 		public override string ToString ()

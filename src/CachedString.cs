@@ -98,11 +98,11 @@ namespace Xamarin.InsightsCore
 			flushQueued = true;
 
 			Utilities.Delay (1000).ContinueWith (_ => {
-				FlushToDisk (true);
-				// The flag is cleared only after the write, so updates made during the write
-				// schedule no flush of their own; the write uses whatever cache or hash is current
-				// at that moment.
+				// The flag is cleared before the write, so updates made during or after it, even
+				// when it fails, schedule a flush of their own; the write uses whatever cache or
+				// hash is current at that moment.
 				flushQueued = false;
+				FlushToDisk (true);
 			});
 		}
 

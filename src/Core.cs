@@ -210,10 +210,8 @@ namespace Xamarin.InsightsCore
 					crashReport = true;
 				}
 				if (file.EndsWith (pendingNoteS)) {
+					// The startup note decides the flag passed to the pending-crash callback.
 					crashReportStartup = true;
-					// Finding the startup note stops the scan, and that note decides the flag
-					// passed to the pending-crash callback.
-					break;
 				}
 			}
 

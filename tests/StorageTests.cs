@@ -43,6 +43,21 @@ namespace Tests
 		}
 
 		[Fact]
+		public void DelayedFlushStillWritesAfterAFailedWrite ()
+		{
+			var cache = new CachedString ("late", true);
+			var blocker = Directory.CreateDirectory (Path.Combine (folder, "late"));
+			var flushed = new ManualResetEventSlim ();
+			cache.FlushedToDisk += sender => flushed.Set ();
+			cache.Update ("first");
+			Thread.Sleep (2000);
+			blocker.Delete ();
+			cache.Update ("second");
+			Assert.True (flushed.Wait (5000));
+			Assert.Equal ("second", platform.ReadFile ("late"));
+		}
+
+		[Fact]
 		public void UnreadableCacheFileIsDeleted ()
 		{
 			File.WriteAllBytes (Path.Combine (folder, "broken"), new byte [] { 0xC3, 0x28 });
@@ -57,6 +72,8 @@ namespace Tests
 			Assert.Equal ("track?apikey=k&apiRevision=2", blob.GetApiPath ("k"));
 			Assert.Equal (new ApiBlob ("track", 2, "{}"), blob);
 			Assert.NotEqual (new ApiBlob ("track", 3, "{}"), blob);
+			Assert.NotEqual (new ApiBlob ("track2", 1, "{}"), new ApiBlob ("track", 21, "{}"));
+			Assert.False (blob.Equals (null));
 			var json = JsonEncoder.Encode (blob);
 			Assert.Equal ("{\"apiRevision\":2,\"dataString\":\"{}\",\"endpoint\":\"track\"}", json);
 			Assert.Equal (blob, JsonEncoder.Decode<ApiBlob> (json));
