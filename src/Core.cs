@@ -203,13 +203,13 @@ namespace Xamarin.InsightsCore
 			var crashReport = false;
 			var crashReportStartup = false;
 			var pendingNote = GetResourceId ("xamPendingCrashReport", WebApi.ApiKey, ".note");
-			var pendingNoteS = GetResourceId ("xamPendingStartupCrashReport", WebApi.ApiKey, ".note");
+			var pendingStartupNote = GetResourceId ("xamPendingStartupCrashReport", WebApi.ApiKey, ".note");
 
 			foreach (var file in listing) {
 				if (file.EndsWith (pendingNote)) {
 					crashReport = true;
 				}
-				if (file.EndsWith (pendingNoteS)) {
+				if (file.EndsWith (pendingStartupNote)) {
 					// The startup note decides the flag passed to the pending-crash callback.
 					crashReportStartup = true;
 				}
@@ -224,7 +224,7 @@ namespace Xamarin.InsightsCore
 				Device.platformServices.DeleteFile (pendingNote);
 			}
 			if (crashReportStartup) {
-				Device.PlatformServices.DeleteFile (pendingNoteS);
+				Device.PlatformServices.DeleteFile (pendingStartupNote);
 			}
 		}
 
@@ -494,10 +494,10 @@ namespace Xamarin.InsightsCore
 			// For example, a crash 3200 ms after construction gives delta 3200, below 5000, so the
 			// startup note is written.
 			var startup = delta < 5000;
-			var noteSuffix = startup ? "xamPendingStartupCrashReport" : "xamPendingCrashReport";
+			var noteBaseId = startup ? "xamPendingStartupCrashReport" : "xamPendingCrashReport";
 			// The empty note is written before any network work, so a crash that kills the process
 			// mid-send is still seen on the next start.
-			IOWriter.WriteDiskImage (GetResourceId (noteSuffix, WebApi.ApiKey, ".note"), "");
+			IOWriter.WriteDiskImage (GetResourceId (noteBaseId, WebApi.ApiKey, ".note"), "");
 
 			try {
 				Track ("X-App-State", "status", "Crashed");
