@@ -147,7 +147,7 @@ namespace Xamarin.InsightsCore
 			// The debug key gets a WebApi with a debug network availability whose communication is
 			// disabled.
 			if (apiKey == Insights.DebugModeKey) {
-				Initialize (new WebApi (apiKey, Device.platformServices.CreateWebPoster (), new DebugNetworkAvailability {disableCommunication = true}, "https://xaapi.vendor.example/api"));
+				Initialize (new WebApi (apiKey, Device.PlatformServices.CreateWebPoster (), new DebugNetworkAvailability {disableCommunication = true}, "https://xaapi.vendor.example/api"));
 			} else {
 				Initialize (new WebApi (apiKey, "https://xaapi.vendor.example/api"));
 			}
@@ -199,7 +199,7 @@ namespace Xamarin.InsightsCore
 
 		void CheckForPendingCrashReports ()
 		{
-			var listing = Device.platformServices.GetDirectoryListing ();
+			var listing = Device.PlatformServices.GetDirectoryListing ();
 			var crashReport = false;
 			var crashReportStartup = false;
 			var pendingNote = GetResourceId ("xamPendingCrashReport", WebApi.ApiKey, ".note");
@@ -221,7 +221,7 @@ namespace Xamarin.InsightsCore
 
 			if (crashReport) {
 				// Notes are deleted once reported, so each crash is announced on one start only.
-				Device.platformServices.DeleteFile (pendingNote);
+				Device.PlatformServices.DeleteFile (pendingNote);
 			}
 			if (crashReportStartup) {
 				Device.PlatformServices.DeleteFile (pendingStartupNote);

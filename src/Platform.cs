@@ -15,7 +15,7 @@ namespace Xamarin.InsightsCore
 {
 	static class Device
 	{
-		internal static IPlatformServices platformServices = new DebugPlatformServices ();
+		static IPlatformServices platformServices = new DebugPlatformServices ();
 
 		public static IPlatformServices PlatformServices {
 			get { return platformServices; }
