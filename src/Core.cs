@@ -199,13 +199,12 @@ namespace Xamarin.InsightsCore
 
 		void CheckForPendingCrashReports ()
 		{
-			var listing = Device.PlatformServices.GetDirectoryListing ();
 			var crashReport = false;
 			var crashReportStartup = false;
 			var pendingNote = GetResourceId ("xamPendingCrashReport", WebApi.ApiKey, ".note");
 			var pendingStartupNote = GetResourceId ("xamPendingStartupCrashReport", WebApi.ApiKey, ".note");
 
-			foreach (var file in listing) {
+			foreach (var file in Device.PlatformServices.GetDirectoryListing ()) {
 				if (file.EndsWith (pendingNote)) {
 					crashReport = true;
 				}
@@ -251,8 +250,7 @@ namespace Xamarin.InsightsCore
 
 		void OnNetworkChanged (object sender, FuzzyNetworkChangeEventArgs fuzzyNetworkChangeEventArgs)
 		{
-			var state = fuzzyNetworkChangeEventArgs.State;
-			WebApi.networkAvailability.NetworkState = state;
+			WebApi.networkAvailability.NetworkState = fuzzyNetworkChangeEventArgs.State;
 			WebApi.QueueCommunication ();
 		}
 
@@ -262,11 +260,8 @@ namespace Xamarin.InsightsCore
 				return;
 			}
 
-			var blob = args.Blob;
-			var type = args.BlobType;
-
 			try {
-				WebApi.SubmitCrashBlob (blob, type);
+				WebApi.SubmitCrashBlob (args.Blob, args.BlobType);
 			} catch (Exception e) {
 				Device.PlatformServices.EmitInternalException (e);
 			}
@@ -517,8 +512,7 @@ namespace Xamarin.InsightsCore
 			// The handler unsubscribes itself, so a second exception during crash handling is not
 			// reported again.
 			Device.PlatformServices.UnhandledException -= PlatformServicesOnUnhandledException;
-			var ex = portableUnhandledExceptionEventArgs.Exception;
-			OnUnhandledException (ex);
+			OnUnhandledException (portableUnhandledExceptionEventArgs.Exception);
 		}
 
 		void TaskSchedulerOnUnobservedTaskException (object sender, UnobservedTaskExceptionEventArgs unobservedTaskExceptionEventArgs)
