@@ -1,6 +1,6 @@
 /*
- * One test for each job of Core, run from its start through Core, WebApi and the stand-ins, with
- * the rules and error paths each job rests on.
+ * One test for each thing Core does for a caller, run from its start through Core, WebApi and the
+ * stand-ins, with the rules and error paths each rests on.
  */
 using Xamarin.InsightsCore;
 using Xunit;
