@@ -55,6 +55,9 @@ namespace Tests
 			cache.Update ("second");
 			Assert.True (flushed.Wait (5000));
 			Assert.Equal ("second", platform.ReadFile ("late"));
+			// The failed write left a faulted task; it is reported now, not as a crash in a later test.
+			GC.Collect ();
+			GC.WaitForPendingFinalizers ();
 		}
 
 		[Fact]
